@@ -1,0 +1,10 @@
+namespace VelneLio
+{
+    /// <summary>
+    /// Platform-specific service resolved through DependencyService to supply the storage path.
+    /// </summary>
+    public interface IFileSystemService
+    {
+        string GetStorage();
+    }
+}
