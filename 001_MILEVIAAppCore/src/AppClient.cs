@@ -44,6 +44,7 @@ namespace MILEVIA.AppCore
         public AppClient(List<string> LastConnectedDevices = null, bool initBluetooth = true, bool emulatedMode = false)
         {
             connectedSolders = new List<BluetoothSolderManager>();
+            database = new MILEVIADatabase();
             //lets create some indefinite lifetime objects that can service our client
             eventMessageFactory = new StationResponseMultipleFactory<IEventNotification>();
             firmwareResponseMessage = new StationResponseMultipleFactoryBluetooth<FirmwareInfoMessage>();

@@ -223,10 +223,11 @@ namespace MILEVIA.AppCore.Storage
             var totalRegistersCreated = itemsInserted + (sessionId == 0 ? 0 : 1);
             // This read-back always queries the soldering sample table, even when the samples were
             // saved as a master reference, so for a master reference it compares against rows
-            // under the same id in the other table.
+            // under the same id in the other table; where that table has none, the read gives null
+            // and nothing is compared.
             var testRead = await GetAllTemperatureDataItemsBySessionId(sessionId);
             var different = true;
-            for (int i = 0; i < items.Length && i < testRead.Count; i++)
+            for (int i = 0; i < items.Length && i < (testRead?.Count ?? 0); i++)
             {
                 if (items[i].Power != testRead[i].Power)
                 {
@@ -633,13 +634,12 @@ namespace MILEVIA.AppCore.Storage
 
         #endregion
 
-        /// <summary>
-        /// Returns 0 and touches no tables.
-        /// </summary>
         public static async Task<int> ResetDatabase()
         {
             int result = 0;
-
+            result += await DeleteAllTemperatureSessionItems();
+            result += await DeleteAllTemperatureDataItems();
+            result += await DeleteAllBluetoothKnowDevices();
             return result;
         }
     }
