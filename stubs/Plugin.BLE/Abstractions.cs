@@ -54,10 +54,7 @@ namespace Plugin.BLE.Abstractions.Contracts
 {
     public enum ScanMode
     {
-        Passive,
-        LowPower,
-        Balanced,
-        LowLatency
+        Balanced
     }
 
     public interface IBluetoothLE
@@ -109,7 +106,6 @@ namespace Plugin.BLE.Abstractions.Contracts
     public interface ICharacteristic
     {
         event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
-        Guid Id { get; }
         byte[] Value { get; }
 
         Task<bool> WriteAsync(byte[] data);
