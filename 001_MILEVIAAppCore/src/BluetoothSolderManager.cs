@@ -105,7 +105,7 @@ namespace MILEVIA.AppCore
 
 
         // Output response handling factories
-        protected StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus> dataResponseFactory;
+        protected StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus> dataResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus>();
         protected StationResponseMultipleFactoryBluetooth<BluetoothSolderCounters> dataResponseFactory2;
         protected StationResponseMultipleFactoryBluetooth<BluetoothConnectionStatus> connectionResponseFactory;
         protected StationResponseMultipleFactoryBluetooth<BluetoothLockStatus> lockResponseFactory;
