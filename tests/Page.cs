@@ -39,6 +39,14 @@ namespace MILEVIA.Tests
         }
 
         /// <summary>
+        /// The types of the messages from position <paramref name="from"/> on, in order.
+        /// </summary>
+        public List<string> Types(int from = 0)
+        {
+            lock (received) return received.Skip(from).Select(m => m.Type).ToList();
+        }
+
+        /// <summary>
         /// The payload of the first message from position <paramref name="from"/> on with this type,
         /// this guid when one is given, and a payload that passes the check; null when none comes in
         /// time.

@@ -28,7 +28,7 @@ namespace MILEVIA.Tests
             }
         }
 
-        private static SimulatedStation NewStation(string model = "BT2")
+        internal static SimulatedStation NewStation(string model = "BT2")
         {
             return SimulatedStations.Add("Station " + Guid.NewGuid().ToString("N").Substring(0, 8), model);
         }
@@ -46,7 +46,7 @@ namespace MILEVIA.Tests
         /// <summary>
         /// A page with one station connected, as CONNECT_BTDEVICE connects it.
         /// </summary>
-        private static async Task<Page> Connected(SimulatedStation station, bool handheld = false)
+        internal static async Task<Page> Connected(SimulatedStation station, bool handheld = false)
         {
             var page = new Page(handheld);
             Assert.True(await page.Send("CONNECT_BTDEVICE", Id(station)));
