@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 
 using MILEVIA.AppCore.Utils;
-using MILEVIA.AppCore.Interfaces;
 using MILEVIA.AppCore;
 
 namespace VelneLio
