@@ -1,6 +1,5 @@
 using MILEVIA.AppCore.Messaging;
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -16,7 +15,7 @@ namespace VelneLio.Droid
         public static async Task Main()
         {
             // A phone gives every app its data folder; on a fresh machine it may not exist yet.
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             Forms.Init();
             var app = new App();
             app.SendStart();
