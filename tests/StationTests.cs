@@ -73,6 +73,7 @@ namespace MILEVIA.Tests
             Assert.True((bool)found["autoconnect"]);
             Assert.False((bool)devices.First(d => (string)d["uuid"] == Id(other))["autoconnect"]);
             Assert.DoesNotContain(devices, d => (string)d["uuid"] == Id(away));
+            Assert.Equal(devices.Count, devices.Select(d => (string)d["uuid"]).Distinct().Count());
 
             int mark = page.Mark();
             Assert.True(await page.Send("STOP_SCAN"));

@@ -197,9 +197,8 @@ namespace MILEVIA.AppCore
 
             // Connected or paired devices come first, then the newly discovered ones. The list is
             // rebuilt on every event, so each BLUETOOTH_DEVICES response carries the whole set
-            // rather than only the changes. A device found by both sources is listed twice.
+            // rather than only the changes.
             List<IDevice> devicesList = new List<IDevice>(btApi.GetConnectedOrPairedDevices());
-            devicesList.AddRange(devices);
 
             foreach (IDevice dev in devicesList)
             {
