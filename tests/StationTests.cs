@@ -203,6 +203,8 @@ namespace MILEVIA.Tests
                 ["BTDEVICE_SET_TOOLPOWERENABLED"] = "false",
                 ["BTDEVICE_SET_NAME"] = "Bench " + guid.Substring(0, 8)
             };
+            // The setters confirm against the last status, so one has come before they are sent.
+            Assert.NotNull(await page.WaitFor("BLUETOOTH_DATA", guid));
             int mark = page.Mark();
             foreach (var setting in settings)
             {
@@ -218,6 +220,12 @@ namespace MILEVIA.Tests
             var status = await page.WaitFor("BLUETOOTH_DATA", guid, p => expected.All(e => (int)p[0][e.Key] == e.Value), mark);
             Assert.NotNull(status);
             Assert.Contains("<L>", station.Received);
+            // Once the status shows the new sleep time, its command is no longer resent.
+            await Task.Delay(1000);
+            int sleepCommands = station.Received.Count(r => r == "<D40>");
+            Assert.NotEqual(0, sleepCommands);
+            await Task.Delay(1500);
+            Assert.Equal(sleepCommands, station.Received.Count(r => r == "<D40>"));
 
             mark = page.Mark();
             Assert.True(await page.Send("START_SCAN"));

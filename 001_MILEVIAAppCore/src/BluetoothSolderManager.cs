@@ -1098,7 +1098,7 @@ namespace MILEVIA.AppCore
         public void SetSleepTime(int sleepTime)
         {
             // The tool takes sleep time in quarter units. Example: 10 is sent as "<D40>" and
-            // confirmed against the raw value.
+            // confirmed when the parsed status, which divides by four again, shows 10.
             var realSleepTime = sleepTime * 4;
             if (this.sleepTimeTokenSource != null)
             {
@@ -1106,7 +1106,7 @@ namespace MILEVIA.AppCore
             }
             this.sleepTimeTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<D" + realSleepTime.ToString() + ">", () => {
-                return this.status.SleepTime == realSleepTime;
+                return this.status.SleepTime == sleepTime;
             }, this.sleepTimeTokenSource);
         }
 
