@@ -221,13 +221,13 @@ namespace MILEVIA.AppCore.Storage
                 }
             }
             var totalRegistersCreated = itemsInserted + (sessionId == 0 ? 0 : 1);
-            // This read-back always queries the soldering sample table, even when the samples were
-            // saved as a master reference, so for a master reference it compares against rows
-            // under the same id in the other table; where that table has none, the read gives null
-            // and nothing is compared.
-            var testRead = await GetAllTemperatureDataItemsBySessionId(sessionId);
+            // The samples are read back from the table they were saved in, the master reference
+            // sample table or the soldering sample table, and compared by Power position by position.
+            IReadOnlyList<ISolderingDataItem> testRead = saveAsMasterReference
+                ? await GetAllMasterReferenceTemperatureDataItemsByMasterSessionId(sessionId)
+                : await GetAllTemperatureDataItemsBySessionId(sessionId);
             var different = true;
-            for (int i = 0; i < items.Length && i < (testRead?.Count ?? 0); i++)
+            for (int i = 0; i < items.Length && i < testRead.Count; i++)
             {
                 if (items[i].Power != testRead[i].Power)
                 {
