@@ -1,11 +1,13 @@
 using MILEVIA.AppCore;
 using MILEVIA.AppCore.Messaging;
 using Newtonsoft.Json.Linq;
+using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Simulation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -25,6 +27,29 @@ namespace MILEVIA.Tests
             public BluetoothSolderStatus Parse(string text)
             {
                 return ParseStatus(Encoding.Default.GetBytes(text));
+            }
+        }
+
+        /// <summary>
+        /// A radio on which every disconnect fails, as when the device is already gone.
+        /// </summary>
+        private class FailingDisconnects : IBluetoothManager
+        {
+            public int Disconnects;
+            public event EventHandler<IStationResponse<StationMessage>> StationInfoEvent { add { } remove { } }
+            public event EventHandler<IStationResponse<IBTMessage>> StationDataEvent { add { } remove { } }
+            public List<string> LastConnectedDevices { set { } }
+            public Task StartScan() => Task.CompletedTask;
+            public Task StopScan() => Task.CompletedTask;
+            public Task<IDevice> Connect(string guid) => throw new NotSupportedException();
+            public Task Connect(IDevice device) => throw new NotSupportedException();
+            public Task DisconnectAll() => Task.CompletedTask;
+
+            public async Task Disconnect(string guid)
+            {
+                await Task.Delay(10);
+                Interlocked.Increment(ref Disconnects);
+                throw new InvalidOperationException("Device not connected");
             }
         }
 
@@ -80,12 +105,15 @@ namespace MILEVIA.Tests
             Assert.NotNull(await page.WaitFor("BLUETOOTH_STOPPED", from: mark));
 
             // The app's scans last 50 s; a short one on the same radio shows what its timeout gives
-            // the page.
+            // the page, and to a listener after a BluetoothApi that nobody listens to.
             mark = page.Mark();
+            new BluetoothApi();
             var api = new BluetoothApi();
-            api.ScanTimeoutElapsed += (sender, e) => { };
+            var timedOut = new TaskCompletionSource<bool>();
+            api.ScanTimeoutElapsed += (sender, e) => timedOut.TrySetResult(true);
             await api.StartScan(200);
             Assert.NotNull(await page.WaitFor("BLUETOOTH_STOPPED", from: mark));
+            Assert.True(await timedOut.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -120,6 +148,34 @@ namespace MILEVIA.Tests
         }
 
         [Fact]
+        public async Task BluetoothApiRaisesDeviceConnectedAndTheDataOfEitherService()
+        {
+            // Consecutive stations advertise the two services in turn.
+            var first = NewStation();
+            var second = NewStation();
+            first.Hardware = "HW-A";
+            second.Hardware = "HW-B";
+            first.InBootloader = second.InBootloader = true;
+            var api = new BluetoothApi();
+            var connected = new List<Guid>();
+            var data = new List<string>();
+            api.DeviceConnected += (sender, device) => connected.Add(device.Id);
+            api.ReceivedData += (sender, text) => { lock (data) data.Add(text); };
+
+            await api.Connect(Id(first));
+            await api.Connect(Id(second));
+            for (int i = 0; i < 100 && data.Count < 2; i++) await Task.Delay(20);
+            Assert.Equal(new[] { first.Id, second.Id }, connected);
+            lock (data)
+            {
+                Assert.Contains(data, d => d.StartsWith("WHW-A"));
+                Assert.Contains(data, d => d.StartsWith("WHW-B"));
+            }
+            await api.Disconnect(Id(first));
+            await api.Disconnect(Id(second));
+        }
+
+        [Fact]
         public async Task AStationOutOfRangeGivesMinusTwoAfterItsTwoTries()
         {
             var station = NewStation();
@@ -146,6 +202,15 @@ namespace MILEVIA.Tests
             station.InRange = true;
             Assert.NotNull(await page.WaitFor("BLUETOOTH_CONNECTION_STATUS", Id(station), p => ConnectionStatus(p, 2), mark));
             Assert.NotNull(await page.WaitFor("BLUETOOTH_DATA", Id(station), from: page.Mark()));
+        }
+
+        [Fact]
+        public async Task AFailingDisconnectIsTriedAFewTimesOnly()
+        {
+            var radio = new FailingDisconnects();
+            new BluetoothSolderManager(radio, Guid.NewGuid().ToString()).Disconnect();
+            await Task.Delay(500);
+            Assert.Equal(6, radio.Disconnects);
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace MILEVIA.AppCore
             btAdapter.DeviceDiscovered += BtAdapter_DeviceDiscovered;
             btAdapter.DeviceConnectionLost += BtAdapter_DeviceConnectionLost;
             btAdapter.DeviceConnected += BtAdapter_DeviceConnected1;
+            btAdapter.DeviceConnected += BtAdapter_DeviceConnected;
             btLE.StateChanged += BtLE_StateChanged;
 
         }
@@ -143,9 +144,8 @@ namespace MILEVIA.AppCore
         }
 
         /// <summary>
-        /// This handler is never subscribed in the constructor, which subscribes
-        /// BtAdapter_DeviceConnected1 instead; as written, Characteristic_ValueUpdated is therefore
-        /// never hooked up from here and DeviceConnected is never raised.
+        /// Subscribed in the constructor beside the logging handler BtAdapter_DeviceConnected1: it
+        /// hooks up Characteristic_ValueUpdated and raises DeviceConnected.
         /// </summary>
         private async void BtAdapter_DeviceConnected(object sender, DeviceEventArgs e)
         {
@@ -155,12 +155,11 @@ namespace MILEVIA.AppCore
             ICharacteristic characteristic = null;
             try
             {
-                // Only the first service UUID is looked up here, so a station that advertises only
-                // the second service during a scan ends in the generic catch below and
-                // DeviceConnected is not raised.
-                service = await e.Device.GetServiceAsync(Guid.Parse(SSP_BLE));
+                // A station advertises one of the two services, each with its own notify
+                // characteristic.
+                service = await e.Device.GetServiceAsync(Guid.Parse(SSP_BLE)) ?? await e.Device.GetServiceAsync(Guid.Parse(SSP_BLE2));
 
-                characteristic = await service.GetCharacteristicAsync(Guid.Parse(SSP_BLE_DATA_IN));
+                characteristic = await service.GetCharacteristicAsync(Guid.Parse(service.Id == Guid.Parse(SSP_BLE) ? SSP_BLE_DATA_IN : SSP_BLE_DATA_IN2));
                 // The handler must be attached before StartUpdatesAsync so that notifications
                 // arriving right after subscribing are not missed.
                 characteristic.ValueUpdated += Characteristic_ValueUpdated;
@@ -189,9 +188,7 @@ namespace MILEVIA.AppCore
         private void BtAdapter_ScanTimeoutElapsed(object sender, EventArgs e)
         {
             Console.WriteLine("SCAN STOP");
-            // Unlike the other events this one is invoked without a null check, so it throws when
-            // nobody has subscribed to ScanTimeoutElapsed.
-            ScanTimeoutElapsed.Invoke(this, "Scan timeout elapsed");
+            ScanTimeoutElapsed?.Invoke(this, "Scan timeout elapsed");
         }
 
         private void BtLE_StateChanged(object sender, BluetoothStateChangedArgs e)

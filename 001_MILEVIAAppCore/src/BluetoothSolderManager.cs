@@ -190,35 +190,38 @@ namespace MILEVIA.AppCore
         /// <returns>TRUE if connection succeded FALSE otherwise</returns>
         public bool ConnectTask(bool ignoreRetries = false)
         {
-            Console.WriteLine("Ignore retries: " + ignoreRetries.ToString() + " Retries: " + numRetries.ToString());
-            if (autoconnect == false)
+            while (true)
             {
-                return false;
-            }
-
-            // Status -2 tells listeners that the retry budget is used up; when ignoreRetries is
-            // true there is no limit, so a device that never connects keeps this recursing.
-            if (!ignoreRetries && numRetries == 0)
-            {
-                this.OnSolderConnectionStatus(new BluetoothConnectionStatus() { Status = -2 });
-                return false;
-            }
-
-            try
-            {
-                this.ConnectSingle();
-            } 
-            catch (Exception)
-            {
-                if (!ignoreRetries)
+                Console.WriteLine("Ignore retries: " + ignoreRetries.ToString() + " Retries: " + numRetries.ToString());
+                if (autoconnect == false)
                 {
-                    // Each failure costs one retry and recurses, so Connect allows at most two
-                    // attempts before reporting -2.
-                    numRetries--;
+                    return false;
                 }
-                return this.ConnectTask(ignoreRetries);
+
+                // Status -2 tells listeners that the retry budget is used up; when ignoreRetries is
+                // true there is no limit, so a device that never connects keeps this trying.
+                if (!ignoreRetries && numRetries == 0)
+                {
+                    this.OnSolderConnectionStatus(new BluetoothConnectionStatus() { Status = -2 });
+                    return false;
+                }
+
+                try
+                {
+                    this.ConnectSingle();
+                } 
+                catch (Exception)
+                {
+                    if (!ignoreRetries)
+                    {
+                        // Each failure costs one retry and tries again, so Connect allows at most
+                        // two attempts before reporting -2.
+                        numRetries--;
+                    }
+                    continue;
+                }
+                return true;
             }
-            return true;
         }
 
         /// <summary>
@@ -245,7 +248,7 @@ namespace MILEVIA.AppCore
         /// <summary>
         /// Disconnect bluetooth solder
         /// </summary>
-        public async void Disconnect()
+        public async void Disconnect(int retries = 5)
         {
             try
             {
@@ -260,8 +263,11 @@ namespace MILEVIA.AppCore
             }
             catch(Exception)
             {
-                // Any failure retries the whole disconnect with no limit.
-                this.Disconnect();
+                // A failure retries the whole disconnect, at most five more times.
+                if (retries > 0)
+                {
+                    this.Disconnect(retries - 1);
+                }
             }
         }
 
@@ -675,13 +681,18 @@ namespace MILEVIA.AppCore
             // Event -> on data value updated
             EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> eventHandler = (sender, e) => {
                 // Notifications can split or join packets, so each chunk is appended and the loop
-                // parses until the buffer is empty, which getPacket forces on every pass.
+                // parses until the buffer is empty or holds only part of a packet, which waits for
+                // the next chunk.
                 buffer.Write(e.Characteristic.Value);
                 // Device is ready to use -> 
                 while (hasData())
                 {
                     // Make a packet proper response read attempt and remove extra data
                     (responseDataType action, byte[] response) = getPacket();
+                    if (action == responseDataType.NONE)
+                    {
+                        break;
+                    }
 
                     if (response == null)
                     {
@@ -989,7 +1000,7 @@ namespace MILEVIA.AppCore
             {
             
             this.ConnectSingle();
-            this.ConnectedIdentify();
+            this.ConnectedIdentify().Wait();
             this.Disconnect();
             } catch (Exception)
             {
@@ -1002,9 +1013,9 @@ namespace MILEVIA.AppCore
         /// Get identity of solder device and takes real control
         /// over the solder if given
         /// </summary>
-        public void ConnectedIdentify()
+        public Task ConnectedIdentify()
         {
-            this.SendCommandAndWaitACK("<U>");
+            return this.SendCommandAndWaitACK("<U>");
         }
 
         /// <summary>
@@ -1021,9 +1032,9 @@ namespace MILEVIA.AppCore
             }
             this.temperatureTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<T" + temperature.ToString() + ">", () => {
-                // Success is confirmed from the next polled status, so status must already have
-                // been received or this check throws inside the task.
-                return this.status.Temperature == temperature;
+                // Success is confirmed from a polled status that shows the selected temperature;
+                // until the first status arrives the command is resent.
+                return this.status?.SelectedTemperature == temperature;
             }, this.temperatureTokenSource);
         }
 
@@ -1039,7 +1050,7 @@ namespace MILEVIA.AppCore
             }
             this.maxTemperatureTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<I" + temperature.ToString() + ">", () => {
-                return this.status.MaxTemperature == temperature;
+                return this.status?.MaxTemperature == temperature;
             }, this.maxTemperatureTokenSource);
         }
 
@@ -1055,7 +1066,7 @@ namespace MILEVIA.AppCore
             }
             this.minTemperatureTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<X" + temperature.ToString() + ">", () => {
-                return this.status.MinTemperature == temperature;
+                return this.status?.MinTemperature == temperature;
             }, this.minTemperatureTokenSource);
         }
 
@@ -1071,7 +1082,7 @@ namespace MILEVIA.AppCore
             }
             this.brightnessTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<K" + brightness.ToString() + ">", () => {
-                return this.status.Brightness == brightness;
+                return this.status?.Brightness == brightness;
             }, this.brightnessTokenSource);
         }
  
@@ -1087,7 +1098,7 @@ namespace MILEVIA.AppCore
             }
             this.sensibilityTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<S" + sensibility.ToString() + ">", () => {
-                return this.status.Sensibility == sensibility;
+                return this.status?.Sensibility == sensibility;
             }, this.sensibilityTokenSource);
         }
 
@@ -1106,7 +1117,7 @@ namespace MILEVIA.AppCore
             }
             this.sleepTimeTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<D" + realSleepTime.ToString() + ">", () => {
-                return this.status.SleepTime == sleepTime;
+                return this.status?.SleepTime == sleepTime;
             }, this.sleepTimeTokenSource);
         }
 
@@ -1116,8 +1127,8 @@ namespace MILEVIA.AppCore
         /// <param name="hibernationTime">Hibernation time in miliseconds(?)</param>
         public void SetHibernationTime(int hibernationTime)
         {
-            // The command sends the unscaled value, while the check expects TimeToShutdown to
-            // equal the value times 240.
+            // The command sends the unscaled value, which the tool keeps times 240; the parsed
+            // status divides it again, so ShutdownTime shows the value sent.
             var realHibernationTime = hibernationTime * 240;
             Console.WriteLine("SET HIBERNATION -> " + realHibernationTime.ToString());
             if (this.hibernationTimeTokenSource != null)
@@ -1126,7 +1137,7 @@ namespace MILEVIA.AppCore
             }
             this.hibernationTimeTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<H" + hibernationTime.ToString() + ">", () => {
-                return this.status.TimeToShutdown == realHibernationTime;
+                return this.status?.ShutdownTime == hibernationTime;
             }, this.hibernationTimeTokenSource);
         }
 
@@ -1315,7 +1326,7 @@ namespace MILEVIA.AppCore
             }
             this.lightsModeTokenSource = new CancellationTokenSource();
             this.SendCommandAndWaitResponse("<J" + (multicolor ? 1 : 0).ToString() + ">", () => {
-                return this.status.LightsMode == (multicolor ? 1 : 0);
+                return this.status?.LightsMode == (multicolor ? 1 : 0);
             }, this.lightsModeTokenSource);
         }
 
@@ -1377,6 +1388,10 @@ namespace MILEVIA.AppCore
                 // Cleared before each send so the next 'X' packet waits for a fresh zero reply.
                 this.zero = false;
                 await SendBinaryCommandAndWaitACK(command);
+                if (!this.newACK)
+                {
+                    throw new Exception("Firmware packet not acknowledged");
+                }
                 if (command[0] == 'V')
                 {
                     // A 'V' packet gets an extra 500 ms pause after its ACK.
