@@ -67,6 +67,8 @@ namespace MILEVIA.Tests
             Assert.Equal("BT2-HW01", (string)files[0]["hardware"]);
             Assert.Equal("2.0.0", (string)files[0]["software"]);
             Assert.Equal("BT3-HW02", (string)files[1]["hardware"]);
+            // Each file is closed once read.
+            File.Open((string)files[0]["path"], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -103,10 +105,13 @@ namespace MILEVIA.Tests
 
             int mark = page.Mark();
             Assert.True(await page.Send("UPDATE_FIRMWARE_REQUEST", station.Id.ToString(), Path.Combine(storage, "..", Path.GetFileName(outside))));
+            Assert.NotNull(await page.WaitFor("UPDATE_ERROR", from: mark));
             Assert.Null(await page.WaitFor("UNPACK_FIRMWARE_LOADING", from: mark, seconds: 2));
 
+            int truncatedMark = page.Mark();
             Assert.True(await page.Send("UPDATE_FIRMWARE_REQUEST", station.Id.ToString(), truncated));
             Assert.NotNull(await page.WaitFor("CHECKING_FIRMWARE_LOADING", from: mark));
+            Assert.NotNull(await page.WaitFor("UPDATE_ERROR", from: truncatedMark));
             await Task.Delay(500);
             Assert.DoesNotContain("INTEGRITY_CHECKED", page.Types(mark));
             Assert.DoesNotContain("UPDATING", page.Types(mark));
@@ -158,6 +163,11 @@ namespace MILEVIA.Tests
                 var commands = new FirmwareEncoderH16(page.Client.reader).GetCommands();
                 Assert.Equal(7, commands.Count);
                 Assert.Equal("V2.1.0", Encoding.Default.GetString(commands[1]).Trim());
+
+                File.Delete(Path.Combine(served, "firmware.json"));
+                int mark = page.Mark();
+                Assert.True(await page.Send("FIRMWARE_UPDATE_REQUEST"));
+                Assert.NotNull(await page.WaitFor("UPDATE_ERROR", from: mark));
             }
             finally
             {

@@ -252,6 +252,7 @@ namespace MILEVIA.AppCore
             }
 
             var solder = this.GetSolderFromId(guid);
+            if (solder == null) return;
             //Remove event handlers
             solder.SolderDataEvent -= this.BtSolderingManager_StationDataEvent;
             solder.SolderDataEvent2 -= this.BtSolderingManager_StationDataEventCounters;
@@ -279,7 +280,7 @@ namespace MILEVIA.AppCore
             {
                 var filesPath = Directory.GetFiles(this.StoragePath, "*.hex.b16");
                 files.AddRange(filesPath.Select((p) => {
-                    var fr = new BinaryReader(System.IO.File.OpenRead(p));
+                    using var fr = new BinaryReader(System.IO.File.OpenRead(p));
                     var fe = new FirmwareEncoderH16(fr);
                     var di = fe.GetCommands();
                     var hw = Encoding.Default.GetString(di[0]).Substring(1, 16).Trim();
@@ -333,7 +334,7 @@ namespace MILEVIA.AppCore
             return fullPath;
         }
 
-        public async void GetToolInfo(string guid)
+        public async Task GetToolInfo(string guid)
         {
             var solder = this.GetSolderFromId(guid);
             if (solder == null) return;
@@ -341,6 +342,16 @@ namespace MILEVIA.AppCore
             var sw = await solder.GetSoftwareVersion();
             var messageResponse = new StationResponseMultipleFactoryBluetooth<ToolInfo>().GetObject(StationOutboundOperations.TOOL_INFO, new ToolInfo[] { new ToolInfo { Hardware = hw, Software = sw} }, StationResponseStatus.OK);
             OnEventListener(messageResponse, guid);
+        }
+
+        /// <summary>
+        /// A firmware search or update that failed in its background task tells the page so.
+        /// </summary>
+        private void OnUpdateError(Task task)
+        {
+            System.Console.WriteLine("UPDATE ERROR: " + task.Exception.InnerException.Message);
+            var response = this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATE_ERROR, null, StationResponseStatus.ERROR);
+            this.OnEventListener(response);
         }
 
         private async Task<bool> ExecuteCommand(IInvokationMessage webMessage)
@@ -442,7 +453,7 @@ namespace MILEVIA.AppCore
                         this.OpenPDFFile(webMessage.Payload);
                         break;
                     case "TOOL_INFO_REQUEST":
-                        this.GetToolInfo(webMessage.Guid);
+                        await this.GetToolInfo(webMessage.Guid);
                         break;
                     case "BTDEVICE_AJUSTMENT_REQUEST":
                         solder.GetAjustment();
@@ -484,18 +495,20 @@ namespace MILEVIA.AppCore
                                 file = firmwareInfo.File, 
                                 date = firmwareInfo.Date.ToString("dd'/'MM'/'yyyy") });
 
+                            this.reader?.Dispose();
                             this.reader = FTPreader.LoadFirmwareUpdate(firmwareInfo.File);
 
                             var response = this.firmwareUpdateMessage.GetObject(StationOutboundOperations.FIRMWARE_UPDATE_RESULT, firmwareInfoList.ToArray(), StationResponseStatus.OK);
                             this.OnEventListener(response);
                         });
+                        t.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
 
                         break;
                     case "UPDATE_FIRMWARE_REQUEST":
                         if (solder == null) return true;
                         var x = Task.Run(async () =>
                         {
-                            var fr = new BinaryReader(System.IO.File.OpenRead(this.ResolveStorageFile(webMessage.Payload)));
+                            using var fr = new BinaryReader(System.IO.File.OpenRead(this.ResolveStorageFile(webMessage.Payload)));
                             var hw = await solder.GetHardwareVersion();
 
 
@@ -526,6 +539,7 @@ namespace MILEVIA.AppCore
                             var response5 = this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATED, null, StationResponseStatus.OK);
                             this.OnEventListener(response5);
                         });
+                        x.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
 
                         break;
 
