@@ -82,13 +82,22 @@ namespace MILEVIA.Tests
             // An unknown id deletes nothing.
             Assert.Equal(0, await Db.DeleteTemperatureSessionItemById(soldering));
 
-            int recording = await Db.CreateRecordingSession(uuid, Samples(uuid, 3), 1);
+            // The samples are gone by the time each delete returns.
+            var many = Enumerable.Range(1, 50).ToArray();
+            soldering = await Db.CreateSolderingSessionOrMasterReference(uuid, Samples(uuid, many), 1);
+            Assert.True(await Db.DeleteSolderingSession(soldering));
+            Assert.Null(await Db.GetSolderingSessionById(soldering));
+            Assert.Null(await Db.GetAllTemperatureDataItemsBySessionId(soldering));
+
+            int recording = await Db.CreateRecordingSession(uuid, Samples(uuid, many), 1);
             Assert.True(await Db.DeleteRecordingSession(recording));
             Assert.Null(await Db.GetAllRecordingSessionItemsByUUID(uuid));
+            Assert.Null(await Db.GetAllRecordingTemperatureDataItemsByRecordingSessionId(recording));
 
-            int master = await Db.CreateSolderingSessionOrMasterReference(uuid, Samples(uuid, 4), 1, 0, true);
+            int master = await Db.CreateSolderingSessionOrMasterReference(uuid, Samples(uuid, many), 1, 0, true);
             Assert.True(await Db.DeleteSolderingMasterReferenceSession(master));
             Assert.Null(await Db.GetSolderingSessionMasterReferenceById(master));
+            Assert.Null(await Db.GetAllMasterReferenceTemperatureDataItemsByMasterSessionId(master));
         }
 
         [Fact]

@@ -354,6 +354,7 @@ namespace MILEVIA.AppCore.Storage
             catch (Exception ex)
             {
                 string message = ex.Message;
+                Console.WriteLine("Session save error: " + message);
             }
 
             return res;
@@ -392,6 +393,7 @@ namespace MILEVIA.AppCore.Storage
                 catch (Exception ex)
                 {
                     string message = ex.Message;
+                    Console.WriteLine("Session save error: " + message);
                 }
             }
             else
@@ -414,6 +416,7 @@ namespace MILEVIA.AppCore.Storage
                 catch(Exception ex)
                 {
                     string message = ex.Message;
+                    Console.WriteLine("Session save error: " + message);
                 }
             }
             
@@ -453,6 +456,7 @@ namespace MILEVIA.AppCore.Storage
                 catch (Exception ex)
                 {
                     string message = ex.Message;
+                    Console.WriteLine("Session save error: " + message);
                 }
             }
             else
@@ -475,6 +479,7 @@ namespace MILEVIA.AppCore.Storage
                 catch(Exception ex)
                 {
                     string message = ex.Message;
+                    Console.WriteLine("Session save error: " + message);
                 }
             }
 
@@ -507,9 +512,8 @@ namespace MILEVIA.AppCore.Storage
         }
 
         /// <summary>
-        /// Always returns true, whatever was deleted. Parallel.ForEach with an async lambda does
-        /// not wait for the awaited deletes, so the header delete below can run before, during or
-        /// after the sample deletes, and the method can return while they are still running.
+        /// Always returns true, whatever was deleted. The sample deletes run together and are all
+        /// awaited before the header is deleted, so a failed one faults the returned task.
         /// </summary>
         public static async Task<bool> DeleteSolderingSession(int sessionId)
         {
@@ -518,7 +522,7 @@ namespace MILEVIA.AppCore.Storage
             int removed = 0;
 
             //Delete entries
-            Parallel.ForEach(itemIds, async item =>
+            await Task.WhenAll(itemIds.Select(async item =>
             {
                 var deleted = await AppDataStore.MILEVIAWorkDatabase<SolderingDataItem>.Database.DeleteItemAsyncById(item);
 
@@ -528,7 +532,7 @@ namespace MILEVIA.AppCore.Storage
                     // and nothing reads it afterwards.
                     removed++;
                 }
-            });
+            }));
 
 
             //Delete session
@@ -537,8 +541,8 @@ namespace MILEVIA.AppCore.Storage
         }
 
         /// <summary>
-        /// Recording counterpart of DeleteSolderingSession, with the same fire-and-forget sample
-        /// deletes and an unconditional true result.
+        /// Recording counterpart of DeleteSolderingSession, with the same awaited sample deletes
+        /// and an unconditional true result.
         /// </summary>
         public static async Task<bool> DeleteRecordingSession(int sessionId)
         {
@@ -547,7 +551,7 @@ namespace MILEVIA.AppCore.Storage
             int removed = 0;
 
             //Delete entries
-            Parallel.ForEach(itemIds, async item =>
+            await Task.WhenAll(itemIds.Select(async item =>
             {
                 var deleted = await AppDataStore.MILEVIAWorkDatabase<RecordingDataItem>.Database.DeleteItemAsyncById(item);
 
@@ -555,7 +559,7 @@ namespace MILEVIA.AppCore.Storage
                 {
                     removed++;
                 }
-            });
+            }));
 
 
             //Delete session
@@ -574,7 +578,7 @@ namespace MILEVIA.AppCore.Storage
             int removed = 0;
 
             //Delete entries
-            Parallel.ForEach(itemIds, async item =>
+            await Task.WhenAll(itemIds.Select(async item =>
             {
                 var deleted = await AppDataStore.MILEVIAWorkDatabase<MasterSolderingDataItem>.Database.DeleteItemAsyncById(item);
 
@@ -582,7 +586,7 @@ namespace MILEVIA.AppCore.Storage
                 {
                     removed++;
                 }
-            });
+            }));
 
 
             //Delete session
