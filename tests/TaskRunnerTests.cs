@@ -20,7 +20,7 @@ namespace MILEVIA.Tests
             for (int i = 0; i < 500 && runs < 3; i++) await Task.Delay(10);
             Assert.True(runs >= 3);
             stop(runner);
-            await run;
+            await run.WaitAsync(TimeSpan.FromSeconds(5));
             int stoppedAt = runs;
             await Task.Delay(100);
             Assert.Equal(stoppedAt, runs);
@@ -36,6 +36,29 @@ namespace MILEVIA.Tests
         public Task DisposeStopsARun()
         {
             return RunAndStop(runner => runner.Dispose());
+        }
+
+        [Fact]
+        public Task DisposeStopsARunWhoseActionWasReplaced()
+        {
+            return RunAndStop(runner =>
+            {
+                runner.RegisterAction(() => { });
+                runner.Dispose();
+            });
+        }
+
+        [Fact]
+        public async Task AnEarlierRunEndingLeavesTheLaterOneStoppable()
+        {
+            var runner = new TaskRunner();
+            runner.RegisterAction(() => { });
+            var earlier = runner.RunTask(10);
+            runner.StopTask(50);
+            var later = runner.RunTask(10);
+            await earlier.WaitAsync(TimeSpan.FromSeconds(5));
+            runner.StopTask();
+            await later.WaitAsync(TimeSpan.FromSeconds(5));
         }
 
         [Fact]

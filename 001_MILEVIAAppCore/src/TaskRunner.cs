@@ -19,7 +19,6 @@ namespace MILEVIA.AppCore
         {           
             UnRegisterAction();
             funcTask = callback;
-            isRunning = false;
         }
 
         public bool IsActionRegistered()
@@ -80,12 +79,14 @@ namespace MILEVIA.AppCore
                 Console.WriteLine(e.ToString());
                 String msg = e.Message;
                 errorDetected = true;
+                throw;
             }
             finally
             {
                 // Both catch blocks set this flag, and the loop never exits without throwing, so
-                // cleanup runs after every stop or failure.
-                if (errorDetected)
+                // cleanup runs after every stop or failure; a run that a later RunTask replaced
+                // leaves the later run's source alone.
+                if (errorDetected && this.tokenSource?.Token == token)
                 {
                     Console.WriteLine("DISPOSING!!!!!!!!!!!!!");
                     this.isRunning = false;
