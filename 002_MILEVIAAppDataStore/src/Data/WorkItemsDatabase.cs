@@ -35,8 +35,7 @@ namespace MILEVIA.AppDataStore.Data
 
         public async Task<List<T>> GetItemsAsync(bool orderByDescending = false)
         {
-            // Stays null if the read or sort throws, so callers must handle a null list as well as
-            // an empty one.
+            // A failed read or sort is printed and thrown on to the caller.
             List<T> res = null;
             try
             {
@@ -57,6 +56,7 @@ namespace MILEVIA.AppDataStore.Data
             catch (Exception ex)
             {
                 System.Console.WriteLine("DB ERROR");
+                throw;
             }
             return res;
         }
@@ -98,6 +98,7 @@ namespace MILEVIA.AppDataStore.Data
             }
             catch (Exception ex)
             {
+                throw;
             }
             return res;
         }
@@ -129,6 +130,7 @@ namespace MILEVIA.AppDataStore.Data
             }
             catch (Exception ex)
             {
+                throw;
             }
             return res;
         }
@@ -155,6 +157,7 @@ namespace MILEVIA.AppDataStore.Data
             }
             catch (Exception ex)
             {
+                throw;
             }
             return res;
         }
@@ -206,8 +209,8 @@ namespace MILEVIA.AppDataStore.Data
             var rowsDeleted = 0;
             try
             {
-                // Deletes by primary key; an id with no row gives 0, and a thrown error also gives
-                // 0.
+                // Deletes by primary key; an id with no row gives 0, and a thrown error is printed
+                // and thrown on.
                 rowsDeleted = await database.DeleteAsync<T>(id);
             }
             catch (Exception db)
@@ -215,6 +218,7 @@ namespace MILEVIA.AppDataStore.Data
 
                 System.Console.WriteLine("DELETE ERROR " + db.Message);
                 var msg = db.Message;
+                throw;
 
             }
 
@@ -228,12 +232,13 @@ namespace MILEVIA.AppDataStore.Data
             var result = 0;
             try
             {
-                // Returns how many rows matched relatedId; errors are swallowed and also give 0.
+                // Returns how many rows matched relatedId; errors are thrown on to the caller.
                 result = await database.Table<T>().DeleteAsync(item => item.RelatedId == relatedId);
             }
             catch (Exception e)
             {
                 var msg = e.Message;
+                throw;
             }
             return result;
 
