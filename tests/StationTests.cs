@@ -164,7 +164,10 @@ namespace MILEVIA.Tests
 
             await api.Connect(Id(first));
             await api.Connect(Id(second));
-            for (int i = 0; i < 100 && data.Count < 2; i++) await Task.Delay(20);
+            // Other live BluetoothApi objects on the shared adapter may start the updates again,
+            // so an announcement can come twice: wait for both stations' own.
+            bool Both() { lock (data) return data.Any(d => d.StartsWith("WHW-A")) && data.Any(d => d.StartsWith("WHW-B")); }
+            for (int i = 0; i < 100 && !Both(); i++) await Task.Delay(20);
             Assert.Equal(new[] { first.Id, second.Id }, connected);
             lock (data)
             {
