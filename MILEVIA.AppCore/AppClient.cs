@@ -149,7 +149,7 @@ namespace MILEVIA.AppCore
             var solder = new BluetoothSolderManager(this.btManager, guid);
             var result = false;
             solder.SolderDataEvent += this.BtSolderingManager_StationDataEvent;
-            solder.SolderDataEvent2 += this.BtSolderingManager_StationDataEventCounters;
+            solder.SolderCountersEvent += this.BtSolderingManager_StationDataEventCounters;
             solder.SolderConnectionDataEvent += this.BtSolderingManager_StationConnectionEvent;
             solder.SolderLockStatus += this.CurrentSolder_SolderLockStatus;
             solder.FirmwareProgressEvent += this.CurrentSolder_FirmwareProgressEvent;
@@ -255,7 +255,7 @@ namespace MILEVIA.AppCore
             if (solder == null) return;
             //Remove event handlers
             solder.SolderDataEvent -= this.BtSolderingManager_StationDataEvent;
-            solder.SolderDataEvent2 -= this.BtSolderingManager_StationDataEventCounters;
+            solder.SolderCountersEvent -= this.BtSolderingManager_StationDataEventCounters;
             solder.SolderConnectionDataEvent -= this.BtSolderingManager_StationConnectionEvent;
             solder.SolderLockStatus -= this.CurrentSolder_SolderLockStatus;
             solder.FirmwareProgressEvent -= this.CurrentSolder_FirmwareProgressEvent;

@@ -58,7 +58,7 @@ namespace MILEVIA.AppCore
         /// <summary>
         /// Solder counters event
         /// </summary>
-        public event EventHandler<IStationResponse<BluetoothSolderCounters>> SolderDataEvent2;
+        public event EventHandler<IStationResponse<BluetoothSolderCounters>> SolderCountersEvent;
         /// <summary>
         /// Solder lock status event
         /// </summary>
@@ -106,7 +106,7 @@ namespace MILEVIA.AppCore
 
         // Output response handling factories
         protected StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus> dataResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus>();
-        protected StationResponseMultipleFactoryBluetooth<BluetoothSolderCounters> dataResponseFactory2;
+        protected StationResponseMultipleFactoryBluetooth<BluetoothSolderCounters> countersResponseFactory;
         protected StationResponseMultipleFactoryBluetooth<BluetoothConnectionStatus> connectionResponseFactory;
         protected StationResponseMultipleFactoryBluetooth<BluetoothLockStatus> lockResponseFactory;
         protected StationResponseMultipleFactoryBluetooth<FirmwareUpdateProgress> firmwareProgressFactory;
@@ -122,8 +122,8 @@ namespace MILEVIA.AppCore
         private int lastBatteryLevel = -1;
         private int limitBatteryLevel = -1;
         private bool newACK = false;
-        private bool hashVersion = false;
-        private bool hassVersion = false;
+        private bool hasHardwareVersion = false;
+        private bool hasSoftwareVersion = false;
         public bool autoconnect = true;
 
         private int numRetries = 5;
@@ -171,7 +171,7 @@ namespace MILEVIA.AppCore
             statusReceived = false;
             dataResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothSolderStatus>();
             connectionResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothConnectionStatus>();
-            dataResponseFactory2 = new StationResponseMultipleFactoryBluetooth<BluetoothSolderCounters>();
+            countersResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothSolderCounters>();
             lockResponseFactory = new StationResponseMultipleFactoryBluetooth<BluetoothLockStatus>();
             firmwareProgressFactory = new StationResponseMultipleFactoryBluetooth<FirmwareUpdateProgress>();
             ajustmentFactory = new StationResponseMultipleFactoryBluetooth<int>();
@@ -179,8 +179,7 @@ namespace MILEVIA.AppCore
             
             // Blocks on the async connect; a failure surfaces as an exception caught by
             // ConnectTask.
-            var dev = this.bluetoothManager.Connect(guid).Result;
-            this.SetDevice(dev);
+            this.SetDevice(this.bluetoothManager.Connect(guid).Result);
         }
 
         /// <summary>
@@ -241,8 +240,7 @@ namespace MILEVIA.AppCore
         /// </summary>
         public void SayHello()
         {
-            BluetoothSolderStatus status = new BluetoothSolderStatus();
-            this.OnSolderStatus(status);
+            this.OnSolderStatus(new BluetoothSolderStatus());
         }
 
         /// <summary>
@@ -312,8 +310,7 @@ namespace MILEVIA.AppCore
         protected int getFilteredBatteryLevel(int batteryLevel, int status)
         {
             // The status argument is ignored; the measured level is returned unchanged.
-            int output = batteryLevel;
-            return output;
+            return batteryLevel;
         }
 
         /// <summary>
@@ -389,7 +386,7 @@ namespace MILEVIA.AppCore
             Func<int, int> parser = (int id) => { return Int32.Parse(response[id]); };
 
             
-            BluetoothSolderCounters counters = new BluetoothSolderCounters() { 
+            return new BluetoothSolderCounters() { 
                 WorkTime = parser(1),
                 SleepTime = parser(2),
                 ChargeTime = parser(3),
@@ -403,7 +400,6 @@ namespace MILEVIA.AppCore
                 NumErrors = parser(11),
                 Raw = stringified
             };
-            return counters;
         }
 
         /// <summary>
@@ -429,7 +425,7 @@ namespace MILEVIA.AppCore
             bool hasMinTemperature = response.Length > 19;
             bool hasConnectionLostInfo = response.Length > 20;
 
-            BluetoothSolderStatus status = new BluetoothSolderStatus() {
+            return new BluetoothSolderStatus() {
                 TimeStamp = (int)new DateTime().Ticks,
                 SoftwareVersion = response[0],
                 BatteryVoltage = this.getFilteredBatteryLevel(parser(1), parser(3)),
@@ -438,9 +434,9 @@ namespace MILEVIA.AppCore
                 PowerLevel = parser(4),
                 SelectedTemperature = parser(5),
                 Sensibility = parser(6),
-                SleepTime = (int)(parser(7) / 4),
+                SleepTime = parser(7) / 4,
                 TimeToSleep = parser(8),
-                ShutdownTime = (int)(parser(9) / 240),
+                ShutdownTime = parser(9) / 240,
                 TimeToShutdown = parser(10),
                 InternalTemperature = parser(11),
                 PasswordRequired = parser(12),
@@ -457,7 +453,6 @@ namespace MILEVIA.AppCore
                 EnergyLowPower = this.getEnergyLowPower(parser(1), parser(4)),
                 Raw = stringified
             };
-            return status;
         }
 
         //
@@ -480,16 +475,15 @@ namespace MILEVIA.AppCore
         /// <param name="status">Solder counters</param>
         protected void OnSolderCounters(BluetoothSolderCounters counters)
         {
-            var response = this.dataResponseFactory2.GetObject(StationOutboundOperations.BLUETOOTH_COUNTERS, new BluetoothSolderCounters[] { counters }, StationResponseStatus.OK);
-            SolderDataEvent2?.Invoke(this, response);
+            var response = this.countersResponseFactory.GetObject(StationOutboundOperations.BLUETOOTH_COUNTERS, new BluetoothSolderCounters[] { counters }, StationResponseStatus.OK);
+            SolderCountersEvent?.Invoke(this, response);
         }
 
 
         protected void OnSolderAjustment(int ajustment)
         {
-            int value = ajustment;
-            Console.WriteLine("AJUSTMENT: " + value.ToString());
-            var response = this.ajustmentFactory.GetObject(StationOutboundOperations.SET_AJUSTMENT, new int[] { value }, StationResponseStatus.OK);
+            Console.WriteLine("AJUSTMENT: " + ajustment.ToString());
+            var response = this.ajustmentFactory.GetObject(StationOutboundOperations.SET_AJUSTMENT, new int[] { ajustment }, StationResponseStatus.OK);
             ajustmentEvent?.Invoke(this, response);
             
         }
@@ -600,37 +594,33 @@ namespace MILEVIA.AppCore
                 // Packet framing by lead byte: 'S' ends a two-byte ACK, 'Z' a three-byte zero
                 // reply, and byte 13 (carriage return) closes a text reply whose first byte picks
                 // its type.
-                char firstDataAvailableForParse = 'S';
+                char ackChar = 'S';
                 char zeroChar = 'Z';
                 for (var i = 0; i < this.buffer.Count; i++)
                 {
                     var firstValue = buffer[i];
                     // We got first byte already identified
-                    if (firstValue == 13 || firstValue == firstDataAvailableForParse || firstValue == zeroChar)
+                    if (firstValue == 13 || firstValue == ackChar || firstValue == zeroChar)
                     {
                         // Packet length runs from the buffer start through the lead byte found at
                         // index i; the 'S' and 'Z' cases add their extra trailing bytes below.
-                        int countPackBefore = i + 1; // By default we OK answer and not by default any status or other option (13 has diff behaviour)
+                        int packetLength = i + 1; // By default we OK answer and not by default any status or other option (13 has diff behaviour)
 
                         // We expect extra size in some cases
                         if (firstValue == zeroChar)
                         {
-                            countPackBefore += 2;
+                            packetLength += 2;
                         }
-                        if (firstValue == firstDataAvailableForParse)
+                        if (firstValue == ackChar)
                         {
-                            countPackBefore++;
+                            packetLength++;
                         }
 
-                        // Needed
-                        byte[] data = this.buffer.Read(this.buffer.Count, true);
                         // Packet
-                        byte[] response = this.buffer.Read(countPackBefore, false);
-                        // Not necessary
-                        byte[] pretes = this.buffer.Read(this.buffer.Count, true);
+                        byte[] response = this.buffer.Read(packetLength, false);
 
                         // Ok response -> Return ACK to control flow
-                        if (firstValue == firstDataAvailableForParse)
+                        if (firstValue == ackChar)
                         {
                             return new Tuple<responseDataType, byte[]>(responseDataType.ACK, null);
                         }
@@ -644,27 +634,27 @@ namespace MILEVIA.AppCore
                         if (firstValue == 13)
                         {
                             // Is this the software response?
-                            if (response[0] == 86)
+                            if (response[0] == 'V')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.BOOTLOADERS, response);
                             }
-                            else if (response[0] == 87)
+                            else if (response[0] == 'W')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.BOOTLOADERH, response);
                             } 
-                            else if (response[0] == 67)
+                            else if (response[0] == 'C')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.COUNTERS, response);
                             }
-                            else if (response[0] == 109)
+                            else if (response[0] == 'm')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.AJUSTMENT, response);
                             }
-                            else if (response[0] == 81)
+                            else if (response[0] == 'Q')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.NEWPASSWORD, response);
                             }
-                            else if (response[0] == 65)
+                            else if (response[0] == 'A')
                             {
                                 return new Tuple<responseDataType, byte[]>(responseDataType.BADPASSWORD, response);
                             }
@@ -723,7 +713,7 @@ namespace MILEVIA.AppCore
                             break;
                         // Get version command response, bootloader software answer -> ensure, manufacturing -> same firmware as solder
                         case responseDataType.BOOTLOADERS:
-                            hassVersion = true;
+                            hasSoftwareVersion = true;
                             // While uploading, each version reply is answered with "S" instead of
                             // being stored.
                             if (this.isUploading)
@@ -741,7 +731,7 @@ namespace MILEVIA.AppCore
                             break;
                         // Get version command response, bootloader hardware answer -> ensure, manufacturing -> same firmware as solder
                         case responseDataType.BOOTLOADERH:
-                            hashVersion = true;
+                            hasHardwareVersion = true;
                             if (this.isUploading)
                             {
                                 SendCommand("S");
@@ -802,8 +792,7 @@ namespace MILEVIA.AppCore
                         case responseDataType.BADPASSWORD:
                             try
                             {
-                                string message = ParseAsString(response);
-                                this.badPassword = message;
+                                this.badPassword = ParseAsString(response);
                             }
                             catch (Exception ex)
                             {
@@ -1172,10 +1161,9 @@ namespace MILEVIA.AppCore
         /// </summary>
         public void SetAjustment(int ajustment)
         {
-            int value = ajustment;
             // Reports the new value locally once the ACK wait ends, whether or not an ACK came
             // before the retries ran out.
-            this.SendCommandAndWaitACK("<n" + value.ToString() + ">").ContinueWith(t => {
+            this.SendCommandAndWaitACK("<n" + ajustment.ToString() + ">").ContinueWith(t => {
                 if (t.IsFaulted)
                 {
                     Console.WriteLine($"Task failed: {t.Exception?.ToString()}");
@@ -1183,7 +1171,7 @@ namespace MILEVIA.AppCore
                 else
                 {
                     Console.WriteLine("This is executed after DoSomethingAsync");
-                    this.OnSolderAjustment(value);
+                    this.OnSolderAjustment(ajustment);
                 }
             });
         }
@@ -1199,16 +1187,16 @@ namespace MILEVIA.AppCore
             do
             {
                 attempts--;
-                this.hashVersion = false;
-                this.hassVersion = false;
+                this.hasHardwareVersion = false;
+                this.hasSoftwareVersion = false;
                 // Upload mode makes version replies be answered with "S" and pauses status
                 // polling; it is cleared only when SendCommands finishes.
                 this.isUploading = true;
                 this.SendCommand("<R>");
-                this.WaitResponse(() => { return this.hashVersion && this.hassVersion; });
+                this.WaitResponse(() => { return this.hasHardwareVersion && this.hasSoftwareVersion; });
                 Thread.Sleep(100);
                 // Up to 10 reset attempts, each waiting for both bootloader version replies.
-                if (this.hashVersion && this.hassVersion) break;
+                if (this.hasHardwareVersion && this.hasSoftwareVersion) break;
             } while (attempts > 0);
         }
 
