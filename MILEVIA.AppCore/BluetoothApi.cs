@@ -46,13 +46,13 @@ namespace MILEVIA.AppCore
             btAdapter.ScanTimeoutElapsed += BtAdapter_ScanTimeoutElapsed;
             btAdapter.DeviceDiscovered += BtAdapter_DeviceDiscovered;
             btAdapter.DeviceConnectionLost += BtAdapter_DeviceConnectionLost;
-            btAdapter.DeviceConnected += BtAdapter_DeviceConnected1;
+            btAdapter.DeviceConnected += BtAdapter_DeviceConnectedLog;
             btAdapter.DeviceConnected += BtAdapter_DeviceConnected;
             btLE.StateChanged += BtLE_StateChanged;
 
         }
 
-        private void BtAdapter_DeviceConnected1(object sender, DeviceEventArgs e)
+        private void BtAdapter_DeviceConnectedLog(object sender, DeviceEventArgs e)
         {
             Console.WriteLine("******************************************");
             Console.WriteLine("******************************************");
@@ -144,7 +144,7 @@ namespace MILEVIA.AppCore
         }
 
         /// <summary>
-        /// Subscribed in the constructor beside the logging handler BtAdapter_DeviceConnected1: it
+        /// Subscribed in the constructor beside the logging handler BtAdapter_DeviceConnectedLog: it
         /// hooks up Characteristic_ValueUpdated and raises DeviceConnected.
         /// </summary>
         private async void BtAdapter_DeviceConnected(object sender, DeviceEventArgs e)
@@ -196,7 +196,7 @@ namespace MILEVIA.AppCore
             Console.WriteLine($"The bluetooth state changed to {e.NewState}");
         }
 
-        private async System.Threading.Tasks.Task Write(byte[] buffer, ICharacteristic characteristic)
+        private async Task Write(byte[] buffer, ICharacteristic characteristic)
         {
             int retryNumber = 0;
 
@@ -209,11 +209,11 @@ namespace MILEVIA.AppCore
                     await characteristic.WriteAsync(buffer);
                     break;
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     if (retryNumber == 4)
                     {
-                        throw ex2;
+                        throw ex;
                     }
 
                     retryNumber++;
@@ -260,7 +260,7 @@ namespace MILEVIA.AppCore
         /// Inicia el proceso de escaneo en busca de nuevos dispositivos, cuando un dispositivo sea descubierto NO
         /// se realizará la conexión con el mismo
         /// </summary>
-        public async System.Threading.Tasks.Task StartScan(int timeout = 50000, Plugin.BLE.Abstractions.Contracts.ScanMode scanMode = Plugin.BLE.Abstractions.Contracts.ScanMode.Balanced, Func<IDevice, bool> deviceFilter = null, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task StartScan(int timeout = 50000, ScanMode scanMode = ScanMode.Balanced, Func<IDevice, bool> deviceFilter = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             Guid[] serviceUuids = new Guid[]
             {
@@ -270,8 +270,6 @@ namespace MILEVIA.AppCore
 
             btAdapter.ScanTimeout = timeout;
             btAdapter.ScanMode = scanMode;
-
-            bool hasData = false;
 
             // ScanStarted is raised even when a scan is already running and the method returns
             // without starting a new one.
@@ -289,7 +287,7 @@ namespace MILEVIA.AppCore
             scanOne = false;
         }
 
-        public async System.Threading.Tasks.Task StopScan()
+        public async Task StopScan()
         {
             // The stop is started before ScanStopped is raised and awaited after it, so
             // subscribers are notified while the stop may still be in progress.
@@ -337,7 +335,7 @@ namespace MILEVIA.AppCore
         /// ser descubierto para conectarse
         /// </summary>
         /// <returns></returns>
-        public async System.Threading.Tasks.Task Connect(IDevice device)
+        public async Task Connect(IDevice device)
         {
             await btAdapter.ConnectToDeviceAsync(device);
         }
@@ -347,7 +345,7 @@ namespace MILEVIA.AppCore
         /// ser descubierto para conectarse
         /// </summary>
         /// <returns></returns>
-        public async System.Threading.Tasks.Task<IDevice> Connect(string guid)
+        public async Task<IDevice> Connect(string guid)
         {
             Console.WriteLine("Bluetooth guid " + guid);
             IDevice device = null;
@@ -363,7 +361,7 @@ namespace MILEVIA.AppCore
 
                 // Not awaited: this task only watches for the connect result and cancels through
                 // the shared token source when the time runs out.
-                Task t = Task.Run(() =>
+                _ = Task.Run(() =>
                 {
                     // The loop stops early as soon as device is set, so a connect that finishes in
                     // 2 s releases this thread after about 20 polls.
@@ -404,7 +402,7 @@ namespace MILEVIA.AppCore
             return device;
         }
 
-        public async System.Threading.Tasks.Task Disconnect(string guid)
+        public async Task Disconnect(string guid)
         {
             var tasks = new List<Task>();
 
@@ -428,7 +426,7 @@ namespace MILEVIA.AppCore
         /// Disconnects are started together and awaited as a group; if any of them fails, WhenAll
         /// rethrows after all of them have finished.
         /// </summary>
-        public async System.Threading.Tasks.Task DisconnectAll()
+        public async Task DisconnectAll()
         {
             var tasks = new List<Task>();
 
