@@ -138,8 +138,7 @@ namespace MILEVIA.AppCore
 
         public BluetoothSolderManager GetSolderFromId(string guid)
         {
-            var result = this.connectedSolders.FirstOrDefault(s => s.guid == guid);
-            return result;
+            return this.connectedSolders.FirstOrDefault(s => s.guid == guid);
         }
 
         public void ConnectBluetooth(string guid)
@@ -282,9 +281,9 @@ namespace MILEVIA.AppCore
                 files.AddRange(filesPath.Select((p) => {
                     using var fr = new BinaryReader(System.IO.File.OpenRead(p));
                     var fe = new FirmwareEncoderH16(fr);
-                    var di = fe.GetCommands();
-                    var hw = Encoding.Default.GetString(di[0]).Substring(1, 16).Trim();
-                    var sw = Encoding.Default.GetString(di[1]).Substring(1, 16).Trim();
+                    var commands = fe.GetCommands();
+                    var hw = Encoding.Default.GetString(commands[0]).Substring(1, 16).Trim();
+                    var sw = Encoding.Default.GetString(commands[1]).Substring(1, 16).Trim();
 
                     return new FirmwareFile()
                     {
@@ -357,7 +356,6 @@ namespace MILEVIA.AppCore
         private async Task<bool> ExecuteCommand(IInvokationMessage webMessage)
         {
             var result = true;
-            var error = string.Empty;
             try
             {
                 System.Console.WriteLine("TYPE" + webMessage.Type);
@@ -369,8 +367,7 @@ namespace MILEVIA.AppCore
                     case "APP_INIT":
                         if (this.TemperatureUnit == "F")
                         {
-                            var response1 = this.stationResponseFactory.GetObject(StationOutboundOperations.INIT_TEMP_UNIT_F, null, StationResponseStatus.OK);
-                            this.OnEventListener(response1);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.INIT_TEMP_UNIT_F, null, StationResponseStatus.OK));
                         }
                         this.InitAction();
                         break;
@@ -475,12 +472,12 @@ namespace MILEVIA.AppCore
                         break;
                     case "FIRMWARE_UPDATE_REQUEST":
 
-                        var t = Task.Run(async () =>
+                        var searchTask = Task.Run(async () =>
                         {
 
-                            var FTPreader = new FTPFirmwareProvider();
-                            var _updateManager = new UpdateManager(FTPreader);
-                            var firmwareInfo = _updateManager.GetFirmwareUpdatesInfo();
+                            var ftpProvider = new FTPFirmwareProvider();
+                            var updateManager = new UpdateManager(ftpProvider);
+                            var firmwareInfo = updateManager.GetFirmwareUpdatesInfo();
 
                             var messageResponse = this.stationResponseFactory.GetObject(StationOutboundOperations.FIRMWARE_SEARCH_LOADING, null, StationResponseStatus.OK);
                             this.OnEventListener(messageResponse);
@@ -496,50 +493,44 @@ namespace MILEVIA.AppCore
                                 date = firmwareInfo.Date.ToString("dd'/'MM'/'yyyy") });
 
                             this.reader?.Dispose();
-                            this.reader = FTPreader.LoadFirmwareUpdate(firmwareInfo.File);
+                            this.reader = ftpProvider.LoadFirmwareUpdate(firmwareInfo.File);
 
                             var response = this.firmwareUpdateMessage.GetObject(StationOutboundOperations.FIRMWARE_UPDATE_RESULT, firmwareInfoList.ToArray(), StationResponseStatus.OK);
                             this.OnEventListener(response);
                         });
-                        t.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
+                        searchTask.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
 
                         break;
                     case "UPDATE_FIRMWARE_REQUEST":
                         if (solder == null) return true;
-                        var x = Task.Run(async () =>
+                        var updateTask = Task.Run(async () =>
                         {
                             using var fr = new BinaryReader(System.IO.File.OpenRead(this.ResolveStorageFile(webMessage.Payload)));
                             var hw = await solder.GetHardwareVersion();
 
 
                             //Unpacking firmware file
-                            var response = this.stationResponseFactory.GetObject(StationOutboundOperations.UNPACK_FIRMWARE_LOADING, null, StationResponseStatus.OK);
-                            this.OnEventListener(response);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.UNPACK_FIRMWARE_LOADING, null, StationResponseStatus.OK));
 
                             var fe = new FirmwareEncoderH16(fr);
 
-                            var rr = this.stationResponseFactory.GetObject(StationOutboundOperations.FIRMWARE_UNPACKED, null, StationResponseStatus.OK);
-                            this.OnEventListener(rr);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.FIRMWARE_UNPACKED, null, StationResponseStatus.OK));
 
 
-                            var res = this.stationResponseFactory.GetObject(StationOutboundOperations.CHECKING_FIRMWARE_LOADING, null, StationResponseStatus.OK);
-                            this.OnEventListener(res);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.CHECKING_FIRMWARE_LOADING, null, StationResponseStatus.OK));
 
                             var commands = fe.GetCommands();
 
-                            var response3 = this.stationResponseFactory.GetObject(StationOutboundOperations.INTEGRITY_CHECKED, null, StationResponseStatus.OK);
-                            this.OnEventListener(response3);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.INTEGRITY_CHECKED, null, StationResponseStatus.OK));
 
-                            var response4 = this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATING, null, StationResponseStatus.OK);
-                            this.OnEventListener(response4);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATING, null, StationResponseStatus.OK));
 
                             await solder.PutDeviceInBootloaderMode();
                             await solder.SendCommands(commands);
 
-                            var response5 = this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATED, null, StationResponseStatus.OK);
-                            this.OnEventListener(response5);
+                            this.OnEventListener(this.stationResponseFactory.GetObject(StationOutboundOperations.UPDATED, null, StationResponseStatus.OK));
                         });
-                        x.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
+                        updateTask.ContinueWith(this.OnUpdateError, TaskContinuationOptions.OnlyOnFaulted);
 
                         break;
 
@@ -557,8 +548,7 @@ namespace MILEVIA.AppCore
                             date = "UNKNOWN"
                         });
 
-                        var result2 = firmwareUpdateMessage.GetObject(StationOutboundOperations.FIRMWARE_UPDATE_RESULT, fileList.ToArray(), StationResponseStatus.OK);
-                        this.OnEventListener(result2);
+                        this.OnEventListener(firmwareUpdateMessage.GetObject(StationOutboundOperations.FIRMWARE_UPDATE_RESULT, fileList.ToArray(), StationResponseStatus.OK));
                         break;
 
                 }
@@ -566,7 +556,6 @@ namespace MILEVIA.AppCore
             catch (Exception e)
             {
                 result = false;
-                error = e.Message;
                 System.Console.WriteLine("EXCEPTION EXECUTE COMMAND: "+ e.Message);
             }
             return result;
@@ -576,8 +565,7 @@ namespace MILEVIA.AppCore
         public async Task<bool> ProcessMessage(string jsonStringInvokationMessageFromWeb)
         {
             var webMessage = Common.FromJson<InvokationMessage>(jsonStringInvokationMessageFromWeb);
-            bool result = await ExecuteCommand(webMessage);
-            return result;
+            return await ExecuteCommand(webMessage);
         }
     }
 }
