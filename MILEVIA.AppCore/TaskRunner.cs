@@ -71,13 +71,11 @@ namespace MILEVIA.AppCore
             catch (OperationCanceledException oce)
             {
                 Console.WriteLine(oce.ToString());
-                String msg = oce.Message;
                 errorDetected = true;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
-                String msg = e.Message;
                 errorDetected = true;
                 throw;
             }

@@ -44,8 +44,7 @@ namespace MILEVIA.AppCore.Storage
         /// </summary>
         public static async Task<StationCartidge> GetStationCartidge(string uuid, int port, string toolname)
         {
-            StationCartidge existingCartidge = await MILEVIADatabase.cartidgeRepo.Get(c => c.Uuid.Equals(uuid) && c.Port == port && c.Tool.Equals(toolname));
-            return existingCartidge;
+            return await MILEVIADatabase.cartidgeRepo.Get(c => c.Uuid.Equals(uuid) && c.Port == port && c.Tool.Equals(toolname));
         }
 
         /// <summary>
@@ -80,8 +79,7 @@ namespace MILEVIA.AppCore.Storage
 
         public static async Task<GraphSettings> GetGraphSettings(string uuid, int port)
         {
-            GraphSettings existingGraphSettings = await MILEVIADatabase.graphSettingsRepo.Get(c => c.Uuid.Equals(uuid) && c.Port == port);
-            return existingGraphSettings;
+            return await MILEVIADatabase.graphSettingsRepo.Get(c => c.Uuid.Equals(uuid) && c.Port == port);
         }
 
         #region Soldering DataBase
@@ -99,10 +97,9 @@ namespace MILEVIA.AppCore.Storage
             int sessionId = 0;            
             int itemsInserted = 0;
             //soldering session info
-            int sessionItemInserted = await StoreRecordingSessionItem(stationUUID, port, portSpeed);
+            sessionId = await StoreRecordingSessionItem(stationUUID, port, portSpeed);
             // A header id of 0 means the save failed or threw, since StoreRecordingSessionItem
             // swallows exceptions and leaves its result at 0; no samples are written in that case.
-            sessionId = sessionItemInserted; ;
             if (sessionId > 0)
             {
                 //We iterate all temperatures to set the same databaseId
@@ -136,14 +133,12 @@ namespace MILEVIA.AppCore.Storage
             // position, so this assumes the read returns rows in insertion order. The comparison
             // only logs mismatches and never affects the returned value.
             var testRead = await GetAllRecordingTemperatureDataItemsByRecordingSessionId(sessionId);
-            var different = true;
             // The loop stops at the shorter of the two lists, so missing rows are not reported
             // here; they show up only in the count check below.
             for (int i = 0; i< items.Length && i < testRead.Count; i++)
             {
                 if (items[i].Power != testRead[i].Power)
                 {
-                    different = false;
                     Console.WriteLine("ERROR IN " + i);
                 }
             }
@@ -169,8 +164,7 @@ namespace MILEVIA.AppCore.Storage
             int sessionId = 0;
             int itemsInserted = 0;
             //soldering session info
-            int sessionItemInserted = await StoreTemperatureSessionItem(stationUUID, port, portSpeed, saveAsMasterReference);
-            sessionId = sessionItemInserted;
+            sessionId = await StoreTemperatureSessionItem(stationUUID, port, portSpeed, saveAsMasterReference);
 
             Console.WriteLine("soldering post store temperature session");
 
@@ -226,12 +220,10 @@ namespace MILEVIA.AppCore.Storage
             IReadOnlyList<ISolderingDataItem> testRead = saveAsMasterReference
                 ? await GetAllMasterReferenceTemperatureDataItemsByMasterSessionId(sessionId)
                 : await GetAllTemperatureDataItemsBySessionId(sessionId);
-            var different = true;
             for (int i = 0; i < items.Length && i < testRead.Count; i++)
             {
                 if (items[i].Power != testRead[i].Power)
                 {
-                    different = false;
                     Console.WriteLine("ERROR IN " + i);
                 }
             }
@@ -353,8 +345,7 @@ namespace MILEVIA.AppCore.Storage
 
             catch (Exception ex)
             {
-                string message = ex.Message;
-                Console.WriteLine("Session save error: " + message);
+                Console.WriteLine("Session save error: " + ex.Message);
             }
 
             return res;
@@ -392,8 +383,7 @@ namespace MILEVIA.AppCore.Storage
 
                 catch (Exception ex)
                 {
-                    string message = ex.Message;
-                    Console.WriteLine("Session save error: " + message);
+                    Console.WriteLine("Session save error: " + ex.Message);
                 }
             }
             else
@@ -415,8 +405,7 @@ namespace MILEVIA.AppCore.Storage
 
                 catch(Exception ex)
                 {
-                    string message = ex.Message;
-                    Console.WriteLine("Session save error: " + message);
+                    Console.WriteLine("Session save error: " + ex.Message);
                 }
             }
             
@@ -455,8 +444,7 @@ namespace MILEVIA.AppCore.Storage
 
                 catch (Exception ex)
                 {
-                    string message = ex.Message;
-                    Console.WriteLine("Session save error: " + message);
+                    Console.WriteLine("Session save error: " + ex.Message);
                 }
             }
             else
@@ -478,8 +466,7 @@ namespace MILEVIA.AppCore.Storage
 
                 catch(Exception ex)
                 {
-                    string message = ex.Message;
-                    Console.WriteLine("Session save error: " + message);
+                    Console.WriteLine("Session save error: " + ex.Message);
                 }
             }
 
@@ -519,19 +506,11 @@ namespace MILEVIA.AppCore.Storage
         {
             var items = await GetAllTemperatureDataItemsBySessionId(sessionId);
             var itemIds = items.AsParallel().AsOrdered().Select(item => item.Id).ToList();
-            int removed = 0;
 
             //Delete entries
             await Task.WhenAll(itemIds.Select(async item =>
             {
-                var deleted = await AppDataStore.MILEVIAWorkDatabase<SolderingDataItem>.Database.DeleteItemAsyncById(item);
-
-                if (deleted > 0)
-                {
-                    // This counter is incremented from several threads without synchronisation,
-                    // and nothing reads it afterwards.
-                    removed++;
-                }
+                await AppDataStore.MILEVIAWorkDatabase<SolderingDataItem>.Database.DeleteItemAsyncById(item);
             }));
 
 
@@ -548,17 +527,11 @@ namespace MILEVIA.AppCore.Storage
         {
             var items = await GetAllRecordingTemperatureDataItemsByRecordingSessionId(sessionId);
             var itemIds = items.AsParallel().AsOrdered().Select(item => item.Id).ToList();
-            int removed = 0;
 
             //Delete entries
             await Task.WhenAll(itemIds.Select(async item =>
             {
-                var deleted = await AppDataStore.MILEVIAWorkDatabase<RecordingDataItem>.Database.DeleteItemAsyncById(item);
-
-                if (deleted > 0)
-                {
-                    removed++;
-                }
+                await AppDataStore.MILEVIAWorkDatabase<RecordingDataItem>.Database.DeleteItemAsyncById(item);
             }));
 
 
@@ -575,17 +548,11 @@ namespace MILEVIA.AppCore.Storage
         {
             var items = await GetAllMasterReferenceTemperatureDataItemsByMasterSessionId(sessionId);
             var itemIds = items.AsParallel().AsOrdered().Select(item => item.Id).ToList();
-            int removed = 0;
 
             //Delete entries
             await Task.WhenAll(itemIds.Select(async item =>
             {
-                var deleted = await AppDataStore.MILEVIAWorkDatabase<MasterSolderingDataItem>.Database.DeleteItemAsyncById(item);
-
-                if (deleted > 0)
-                {
-                    removed++;
-                }
+                await AppDataStore.MILEVIAWorkDatabase<MasterSolderingDataItem>.Database.DeleteItemAsyncById(item);
             }));
 
 
@@ -614,20 +581,17 @@ namespace MILEVIA.AppCore.Storage
 
             var existingItem = await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.GetItemAsyncByUUID(uuid);
 
-            var itemId = await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.SaveItemAsync(device);
-            return itemId;
+            return await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.SaveItemAsync(device);
         }
 
         public static async Task<List<BluetoothKnownDevice>> GetStoredBluetoothKnownDevices()
         {
-            List<BluetoothKnownDevice> knownDevices = await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.GetItemsAsync(false);
-            return knownDevices;
+            return await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.GetItemsAsync(false);
         }
 
         public static async Task<BluetoothKnownDevice> GetStoredBluetoothKnownDevice(int id)
         {
-            BluetoothKnownDevice knownDevice = await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.GetItemAsync(id);
-            return knownDevice;
+            return await AppDataStore.MILEVIAWorkDatabase<BluetoothKnownDevice>.Database.GetItemAsync(id);
         }
 
         private static async Task<int> DeleteAllBluetoothKnowDevices()

@@ -213,11 +213,10 @@ namespace MILEVIA.AppDataStore.Data
                 // and thrown on.
                 rowsDeleted = await database.DeleteAsync<T>(id);
             }
-            catch (Exception db)
+            catch (Exception ex)
             {
 
-                System.Console.WriteLine("DELETE ERROR " + db.Message);
-                var msg = db.Message;
+                System.Console.WriteLine("DELETE ERROR " + ex.Message);
                 throw;
 
             }
@@ -235,9 +234,8 @@ namespace MILEVIA.AppDataStore.Data
                 // Returns how many rows matched relatedId; errors are thrown on to the caller.
                 result = await database.Table<T>().DeleteAsync(item => item.RelatedId == relatedId);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var msg = e.Message;
                 throw;
             }
             return result;
@@ -247,9 +245,7 @@ namespace MILEVIA.AppDataStore.Data
 
         public async Task<int> DeleteItemAsync(T item)
         {
-            var delResult = await database.DeleteAsync(item);
-
-            return delResult;
+            return await database.DeleteAsync(item);
         }
 
         public async Task<int> DeleteAllItemsAsync()
