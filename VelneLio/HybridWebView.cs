@@ -30,8 +30,7 @@ namespace VelneLio
             // The whole picked file is already in memory; the caller owns the reader and must
             // dispose it.
             var stream = new MemoryStream(data.DataArray);
-            BinaryReader br = new BinaryReader(stream);
-            return br;
+            return new BinaryReader(stream);
         }
 
         public string Uri

@@ -31,8 +31,7 @@ namespace VelneLio
             client.InitAction = hybridWebView.InvokeInit;
 
 
-            var storagePath = DependencyService.Get<IFileSystemService>().GetStorage();
-            client.StoragePath = storagePath;
+            client.StoragePath = DependencyService.Get<IFileSystemService>().GetStorage();
             // Connect and disconnect events keep the persisted device list in step with the
             // client.
             client.LastConnectedDevice = (device) =>  hybridWebView.AddLastDevice(device);

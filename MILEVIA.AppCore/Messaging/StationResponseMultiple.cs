@@ -35,12 +35,11 @@ namespace MILEVIA.AppCore.Messaging
             string data = Common.ToJson(Data);
 
             // Guid is left unset, so messages built here carry no device id.
-            var invokable = new InvokationMessage
+            return new InvokationMessage
             {
                 Type = Operation.ToString("g"),
                 Payload = data
             };
-            return invokable;
         }
     }
 }
